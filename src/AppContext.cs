@@ -24,6 +24,8 @@ class AppContext : ApplicationContext {
  /// destroyed.
  /// </summary>
  void Exit() {if(!manager.PrepareExit())return;if(!quick.PrepareExit())return;signal.Stop();UnregisterHotKey(hotkey.Handle,1);hotkey.Dispose();tray.Visible=false;tray.Dispose();manager.Dispose();quick.Dispose();ExitThread();}
- class HotkeyWindow : NativeWindow,IDisposable {const int WM_HOTKEY=0x312;public Action Pressed;public HotkeyWindow(){CreateHandle(new CreateParams());}protected override void WndProc(ref Message m){if(m.Msg==WM_HOTKEY&&Pressed!=null)Pressed();base.WndProc(ref m);}public void Dispose(){DestroyHandle();}}
+ // Mono's X11 driver takes every NativeWindow for a control's window and throws
+ // InvalidCastException in DestroyHandle; there the handle is only let go, and ends with the process.
+ class HotkeyWindow : NativeWindow,IDisposable {const int WM_HOTKEY=0x312;public Action Pressed;public HotkeyWindow(){CreateHandle(new CreateParams{Caption=""});}protected override void WndProc(ref Message m){if(m.Msg==WM_HOTKEY&&Pressed!=null)Pressed();base.WndProc(ref m);}public void Dispose(){try{DestroyHandle();}catch(InvalidCastException){ReleaseHandle();}}}
 }
 }

@@ -24,7 +24,7 @@ namespace OfficeCallDesk {
 			var b = new SoftButton { Text = text, AutoSize = true, MinimumSize = new Size(100, 38), FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand, Margin = new Padding(0, 0, 8, 0), BackColor = primary ? Accent : Panel, ForeColor = primary ? Color.White : Ink };
 			b.FlatAppearance.BorderColor = primary ? Accent : Line; return b;
 		}
-		public static TextBox Input(bool multiline) {
+		public static TextBox Input(bool multiline = false) {
 			return new SafeTextBox(multiline) {
 				Dock = DockStyle.Fill, ScrollBars = multiline ? ScrollBars.Vertical : ScrollBars.None,
 				BorderStyle = BorderStyle.FixedSingle, Margin = new Padding(0, 4, 0, 8), AcceptsReturn = multiline,
