@@ -6,10 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using Xunit;
-
-// Windows Forms wants one thread at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace OfficeCallDesk.Tests {
 	/// <summary>
