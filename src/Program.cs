@@ -105,9 +105,9 @@ public class QuickForm : Form {
     }
     /// <summary>
     /// A negative QuickX skips restoring. The saved position is used only if the whole window fits
-    /// inside one screen's working area.
+    /// inside one screen's working area; a manual start position lets it hold at the first show too.
     /// </summary>
-    public void OpenQuick() { LoadDraft(); if(!Visible&&store.Data.QuickX>=0){var area=new Rectangle(store.Data.QuickX,store.Data.QuickY,Width,Height); if(Screen.AllScreens.Any(s=>s.WorkingArea.Contains(area)))Location=area.Location;} Show();WindowState=FormWindowState.Normal;Activate();memo.Focus();memo.SelectionStart=memo.TextLength; }
+    public void OpenQuick() { LoadDraft(); if(!Visible&&store.Data.QuickX>=0){var area=new Rectangle(store.Data.QuickX,store.Data.QuickY,Width,Height); if(Screen.AllScreens.Any(s=>s.WorkingArea.Contains(area))){StartPosition=FormStartPosition.Manual;Location=area.Location;}} Show();WindowState=FormWindowState.Normal;Activate();memo.Focus();memo.SelectionStart=memo.TextLength; }
     void Commit(string status,bool callback) {
         if(String.IsNullOrWhiteSpace(memo.Text)){saved.Text="통화 메모를 한 줄 이상 입력해 주세요.";memo.Focus();return;}
         // Only the committed memo is trimmed. The autosaved draft keeps its surrounding
