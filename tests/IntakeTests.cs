@@ -106,6 +106,27 @@ namespace OfficeCallDesk.Tests {
 		}
 
 		[Fact]
+		public void AFailedWriteKeepsTheWindowAndTheMemo() {
+			using (var desk = new Desk()) {
+				var quick = desk.Quick; var memo = Ui.Under<TextBox>(quick, "통화 메모");
+				Directory.CreateDirectory(desk.Store.PathName + ".tmp");
+				memo.Text = "남길 메모";
+				Assert.Equal(new[] { "저장 실패" }, Ui.Answer(() => Ui.Key(quick, Keys.Escape)));
+				Assert.Equal(new[] { "" }, Ui.Answer(() => Ui.Click(quick, "접수 저장")));
+				Assert.True(quick.Visible);
+				Assert.Equal("남길 메모", memo.Text);
+				Assert.Empty(desk.Store.Data.Calls);
+				Directory.Delete(desk.Store.PathName + ".tmp");
+			}
+		}
+
+		[Fact]
+		public void TheSavedPositionIsRestoredOnlyWhereTheWholeWindowFitsAScreen() {
+			using (var desk = new Desk(d => { d.QuickX = 10; d.QuickY = 20; })) Assert.Equal(new System.Drawing.Point(10, 20), desk.Quick.Location);
+			using (var desk = new Desk(d => { d.QuickX = 30000; d.QuickY = 20; })) Assert.True(desk.Quick.Left < 30000);
+		}
+
+		[Fact]
 		public void UndoTurnsTheLastSaveBackIntoTheDraftButNotOverAMemoBeingWritten() {
 			using (var desk = new Desk()) {
 				var quick = desk.Quick; var memo = Ui.Under<TextBox>(quick, "통화 메모");
