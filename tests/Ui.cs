@@ -34,6 +34,10 @@ namespace OfficeCallDesk.Tests {
 			var label = Find<Label>(root, caption); var table = (TableLayoutPanel)label.Parent; var at = table.GetPositionFromControl(label);
 			return (T)table.GetControlFromPosition(at.Column, at.Row + 1);
 		}
+		/// <summary>
+		/// A key press as the form's key preview gets it, and a click on a link. Under Xvfb with no
+		/// window manager no window is active, so SendKeys and real clicks reach nothing.
+		/// </summary>
 		public static void Key(Form form, Keys keys) { typeof(Control).GetMethod("OnKeyDown", Hidden).Invoke(form, new object[] { new KeyEventArgs(keys) }); }
 		public static void Link(Control root, string text) { var link = Find<LinkLabel>(root, text); typeof(LinkLabel).GetMethod("OnLinkClicked", Hidden).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) }); }
 		public static object Field(object o, string name) { return o.GetType().GetField(name, Hidden).GetValue(o); }
