@@ -84,19 +84,19 @@ namespace OfficeCallDesk.Tests {
 		[Fact]
 		public void CategoryDialogAddsRenamesAndRemovesAndRefusesAnEmptyOrDuplicateName() {
 			using (var desk = new Desk(d => { d.Categories.Add("민원"); d.Calls.Add(new Call { Memo = "분류 문의", Category = "민원" }); d.Draft.Category = "민원"; })) {
-				var data = desk.Store.Data; string renamed = null; var refused = new System.Collections.Generic.List<string>(); int count = 0;
+				var data = desk.Store.Data; string renamed = null; var refused = new System.Collections.Generic.List<string>(); bool unchanged = false;
 				Ui.Answer(() => Ui.Click(desk.Manager, "카테고리 관리"), (Action<Form>)(f => {
 					var list = Ui.All(f).OfType<ListBox>().Single(); var name = Ui.Under<TextBox>(f, "이름");
-					name.Text = "신규"; Ui.Click(f, "추가"); count = data.Categories.Count;
+					name.Text = "신규"; Ui.Click(f, "추가"); int added = data.Categories.Count;
 					name.Text = " "; refused.AddRange(Ui.Answer(() => Ui.Click(f, "추가")));
 					name.Text = "신규"; refused.AddRange(Ui.Answer(() => Ui.Click(f, "추가")));
-					count -= data.Categories.Count;
+					unchanged = data.Categories.Count == added;
 					list.SelectedItem = "민원"; name.Text = "민원 상담"; Ui.Answer(() => Ui.Click(f, "이름 변경"), DialogResult.OK);
 					renamed = data.Calls[0].Category + "," + data.Draft.Category;
 					list.SelectedItem = "민원 상담"; Ui.Answer(() => Ui.Click(f, "삭제"), DialogResult.Yes);
 					f.Close();
 				}));
-				Assert.Equal(("민원 상담,민원 상담", 0), (renamed, count));
+				Assert.Equal(("민원 상담,민원 상담", true), (renamed, unchanged));
 				Assert.Equal(new[] { "카테고리", "카테고리" }, refused);
 				var saved = Ui.Saved(desk.Store);
 				Assert.Equal(("기타", "기타"), (saved.Calls[0].Category, saved.Draft.Category));
