@@ -65,7 +65,7 @@ namespace OfficeCallDesk {
   /// Returns true when the caller may discard the editor state. Yes returns the save result, No
   /// drops the edits, and Cancel returns false.
   /// </summary>
-  bool CheckDirty(){if(!dirty)return true;var result=MessageBox.Show(this,"수정한 내용을 저장하시겠습니까?","수정 내용",MessageBoxButtons.YesNoCancel);if(result==DialogResult.Cancel)return false;if(result==DialogResult.Yes)return SaveEdit(false);dirty=false;return true;}
+  bool CheckDirty(){if(!dirty)return true;var result=MessageBox.Show(this,"수정한 내용을 저장하시겠습니까?","수정 내용",MessageBoxButtons.YesNoCancel);if(result==DialogResult.Cancel)return false;if(result==DialogResult.Yes)return SaveEdit(false);LoadRecord(selected);return true;}
   void SelectRow(string id){refreshing=true;grid.ClearSelection();foreach(DataGridViewRow r in grid.Rows)if((string)r.Tag==id){r.Selected=true;break;}refreshing=false;}
   /// <summary>
   /// A cancelled prompt leaves the grid as it was, even when a search or filter change triggered

@@ -30,7 +30,7 @@ namespace OfficeCallDesk.Tests {
 		}
 
 		[Fact]
-		public void ChoosingAnotherRowAsksToSaveCancelKeepsTheEditsAndNoDropsThem() {
+		public void ChoosingAnotherRowOrClosingAsksToSaveCancelKeepsTheEditsAndNoDropsThem() {
 			using (var desk = new Desk(Calls(new Call { School = "가상A", Memo = "A 메모" }, new Call { School = "가상B", Memo = "B 메모" }))) {
 				var m = desk.Manager; var memo = Ui.Under<TextBox>(m, "문의 내용");
 				Ui.Select(m, "가상A"); memo.Text = "고친 A";
@@ -39,6 +39,9 @@ namespace OfficeCallDesk.Tests {
 				Ui.Answer(() => Ui.Select(m, "가상B"), DialogResult.No);
 				Assert.Equal(("가상B", "B 메모"), (Ui.SelectedSchool(m), memo.Text));
 				Assert.Equal("A 메모", Ui.Saved(desk.Store).Calls[0].Memo);
+				memo.Text = "버린 B"; Ui.Answer(() => m.Close(), DialogResult.No);
+				Assert.False(m.Visible); m = desk.Manager; Ui.Under<TextBox>(m, "학교·기관").Text = "가상C"; Ui.Click(m, "수정 저장");
+				Assert.Equal("B 메모", Ui.Saved(desk.Store).Calls[1].Memo);
 			}
 		}
 
