@@ -1,14 +1,7 @@
-using Microsoft.Win32;
 using System;
-using System.Collections.Generic;
-using System.ComponentModel;
 using System.Drawing;
 using System.Globalization;
-using System.IO.Compression;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
-using System.Security.Principal;
 using System.Windows.Forms;
 
 namespace OfficeCallDesk {
