@@ -13,7 +13,7 @@ namespace OfficeCallDesk {
 		/// <summary>
 		/// With Dpi scaling from a 96 DPI base, layouts scale with the screen.
 		/// </summary>
-		public static void Form(Form f) { f.Font = Font; f.ForeColor = Ink; f.BackColor = Page; f.AutoScaleMode = AutoScaleMode.Dpi; f.AutoScaleDimensions = new SizeF(96, 96); f.Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath); }
+		public static void Form(Form f) { f.Font = Font; f.ForeColor = Ink; f.BackColor = Page; f.AutoScaleMode = AutoScaleMode.Dpi; f.AutoScaleDimensions = new SizeF(96, 96); f.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); }
 		/// <summary>
 		/// CRLF is converted first so it is not doubled; e.g. "a\rb\nc" becomes "a\r\nb\r\nc", the
 		/// form TextBox needs for line breaks.
@@ -93,7 +93,7 @@ namespace OfficeCallDesk {
 		} }
 	internal class CategoriesForm : Form {
 		readonly Store store; readonly ListBox list = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false, BorderStyle = BorderStyle.FixedSingle }; readonly TextBox name = Style.Input(false);
-		public CategoriesForm(Store s) { store = s; Style.Form(this); Text = "카테고리"; ClientSize = new System.Drawing.Size(450, 425); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; StartPosition = FormStartPosition.CenterParent;
+		public CategoriesForm(Store s) { store = s; Style.Form(this); Text = "카테고리"; ClientSize = new Size(450, 425); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; StartPosition = FormStartPosition.CenterParent;
 			var stack = Style.Stack(); Controls.Add(stack); Style.Row(stack, list, SizeType.Percent, 100);
 			Style.Row(stack, Style.Label("이름"), SizeType.Absolute, 28);
 			// 40 matches the 1–40 length rule in CategoryService.Change.
