@@ -15,7 +15,7 @@ class AppContext : ApplicationContext {
    tray=new NotifyIcon{Icon=quick.Icon,Text="문의노트",ContextMenuStrip=menu,Visible=true};tray.DoubleClick+=delegate{quick.OpenQuick();};
    // Modifiers 1+2+0x4000 are MOD_ALT, MOD_CONTROL and MOD_NOREPEAT, so holding the keys fires
    // once. In preview no hotkey is registered, but it counts as success so no warning appears.
-   hotkey.Pressed=delegate{quick.OpenQuick();};bool hot=preview||RegisterHotKey(hotkey.Handle,1,(uint)(1+2+0x4000),(uint)Keys.N);
+   hotkey.Pressed=delegate{quick.OpenQuick();};bool hot=preview||RegisterHotKey(hotkey.Handle,1,1+2+0x4000,(uint)Keys.N);
    // A zero timeout polls without blocking the UI thread.
    signal.Tick+=delegate{if(wake.WaitOne(0))quick.OpenQuick();};signal.Start();quick.OpenQuick();if(!hot)MessageBox.Show(quick,"Ctrl+Alt+N을 다른 프로그램이 사용 중입니다.\n알림 영역 아이콘을 더블클릭하거나 실행 파일을 다시 실행하면 접수창을 열 수 있습니다.","단축키 등록 안내");
  }

@@ -57,13 +57,12 @@ namespace OfficeCallDesk {
 			// Excluding oldName lets a case-only rename like "pc" to "PC" pass.
 			if (store.Data.Categories.Any(x => string.Equals(x, newName, StringComparison.OrdinalIgnoreCase) && x != oldName)) throw new InvalidOperationException("이미 있는 카테고리입니다.");
 			if (oldName != null && !store.Data.Categories.Contains(oldName)) throw new InvalidOperationException("카테고리를 선택해 주세요.");
-			string finalName = newName;
 			store.Transaction(() => {
-				if (oldName == null) store.Data.Categories.Add(finalName);
+				if (oldName == null) store.Data.Categories.Add(newName);
 				else {
 					int i = store.Data.Categories.IndexOf(oldName);
-					store.Data.Categories[i] = finalName;
-					foreach (Call c in store.Data.Calls.Concat(new[] { store.Data.Draft })) if (c.Category == oldName) c.Category = finalName;
+					store.Data.Categories[i] = newName;
+					foreach (Call c in store.Data.Calls.Concat(new[] { store.Data.Draft })) if (c.Category == oldName) c.Category = newName;
 				}
 			});
 		}
@@ -100,8 +99,7 @@ namespace OfficeCallDesk {
 				// Ids must be unique and non-blank, memos non-blank, and the status one of the
 				// three known values.
 				if (c == null || string.IsNullOrWhiteSpace(c.Id) || !ids.Add(c.Id) || string.IsNullOrWhiteSpace(c.Memo) || !new[] { "미처리", "처리 중", "완료" }.Contains(c.Status)) throw new InvalidDataException("문의 기록 형식에 오류가 있습니다.");
-				DateTime b;
-				if (!string.IsNullOrEmpty(c.Due) && !DateTime.TryParseExact(c.Due, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out b)) throw new InvalidDataException("회신 예정일 형식에 오류가 있습니다.");
+				if (!string.IsNullOrEmpty(c.Due) && !DateTime.TryParseExact(c.Due, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out _)) throw new InvalidDataException("회신 예정일 형식에 오류가 있습니다.");
 			}
 			// Must precede Normalize, which reads Draft.Category.
 			if (d.Draft == null) d.Draft = new Call();
