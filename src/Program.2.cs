@@ -14,17 +14,17 @@ namespace OfficeCallDesk {
    // The preview uses an unnamed event and skips the mutex, so it can run beside a normal
    // instance. Sample records are added only to an empty store, so rerunning against the same
    // folder does not duplicate them.
-   if (args.Length>1 && args[0]=="--ui-preview") { var s=new Store(args[1]); if (s.Data.Calls.Count==0) { s.Data.Calls.Add(new Call{School="가상한빛초등학교",Memo="업무용 PC 설치 일정 문의\n방문 일정 확인 후 담당자에게 회신",Category="PC 보급",Status="처리 중",Contact="가상 담당자",Phone="",Callback=true,Due=DateTime.Today.ToString("yyyy-MM-dd"),Action="설치 일정 확인 중"}); s.Data.Calls.Add(new Call{School="가상늘봄중학교",Memo="소프트웨어 설치 문의",Category="SW 보급",Status="미처리"}); s.Data.Calls.Add(new Call{School="가상미래고등학교",Memo="PC현황 수정 요청",Category="PC현황관리",Status="미처리"}); s.Data.Draft=new Call{School="가상한빛초등학교",Memo="업무용 PC 설치 일정 문의\n방문 일정 확인 후 회신",Category="PC 보급"}; s.Save(); } using(var pipe=new EventWaitHandle(false,EventResetMode.AutoReset)) Application.Run(new AppContext(s,pipe,true)); return; }
+   if (args.Length>1 && args[0]=="--ui-preview") { var s=new Store(args[1]); if (s.Data.Calls.Count==0) { s.Data.Calls.Add(new Call{School="가상한빛초등학교",Memo="업무용 PC 설치 일정 문의\n방문 일정 확인 후 담당자에게 회신",Category="PC 보급",Status="처리 중",Contact="가상 담당자",Phone="",Callback=true,Due=DateTime.Today.ToString("yyyy-MM-dd"),Action="설치 일정 확인 중"}); s.Data.Calls.Add(new Call{School="가상늘봄중학교",Memo="소프트웨어 설치 문의",Category="SW 보급",Status="미처리"}); s.Data.Calls.Add(new Call{School="가상미래고등학교",Memo="PC현황 수정 요청",Category="PC현황관리",Status="미처리"}); s.Data.Draft=new Call{School="가상한빛초등학교",Memo="업무용 PC 설치 일정 문의\n방문 일정 확인 후 회신",Category="PC 보급"}; s.Save(); } using(var wake=new EventWaitHandle(false,EventResetMode.AutoReset)) Application.Run(new AppContext(s,wake,true)); return; }
    if (args.Length>1 && args[0]=="--layout-test") { LayoutReview(args[1]); return; }
    // The mutex name is in the Local\ namespace, so single-instance applies per user session. The
    // wake event name is in the same namespace, so a second launch can signal the first.
-   bool created; using(var mutex=new Mutex(true,@"Local\ZALRERIX.OfficeCallDesk.v1",out created)) using(var pipe=new EventWaitHandle(false,EventResetMode.AutoReset,@"Local\ZALRERIX.OfficeCallDesk.Wake.v1")) {
+   bool created; using(var mutex=new Mutex(true,@"Local\ZALRERIX.OfficeCallDesk.v1",out created)) using(var wake=new EventWaitHandle(false,EventResetMode.AutoReset,@"Local\ZALRERIX.OfficeCallDesk.Wake.v1")) {
     // A second instance never owns the mutex. It signals the running instance and returns before
     // the try block, so ReleaseMutex is never called on a mutex it does not hold.
-    if(!created) { pipe.Set(); return; }
+    if(!created) { wake.Set(); return; }
     // Startup failures are reported rather than rethrown. The finally block releases the mutex
     // whether Run returns normally or throws.
-    try { try { var folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ZALRERIX","OfficeCallDesk"); var s=new Store(folder); Application.Run(new AppContext(s,pipe,false)); } catch(Exception ex) { MessageBox.Show("프로그램을 시작할 수 없습니다. 기존 데이터는 덮어쓰지 않았습니다.\n"+ex.Message,"문의노트"); } } finally { mutex.ReleaseMutex(); }
+    try { try { var folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ZALRERIX","OfficeCallDesk"); var s=new Store(folder); Application.Run(new AppContext(s,wake,false)); } catch(Exception ex) { MessageBox.Show("프로그램을 시작할 수 없습니다. 기존 데이터는 덮어쓰지 않았습니다.\n"+ex.Message,"문의노트"); } } finally { mutex.ReleaseMutex(); }
    }
   }
   /// <summary>
@@ -62,8 +62,8 @@ namespace OfficeCallDesk {
   // Every new font is computed before any is assigned. Child controls inherit a parent's font, so
   // assigning while reading would scale a child from an already scaled font. At 1.25, a 9pt font
   // becomes 11.25pt exactly once.
-  var original = Descendants(form).Select(c => new KeyValuePair<Control, Font>(c, new Font(c.Font.FontFamily, c.Font.Size * scale, c.Font.Style))).ToList();
-  foreach (var item in original) item.Key.Font = item.Value;
+  var scaledFonts = Descendants(form).Select(c => new KeyValuePair<Control, Font>(c, new Font(c.Font.FontFamily, c.Font.Size * scale, c.Font.Style))).ToList();
+  foreach (var item in scaledFonts) item.Key.Font = item.Value;
   // Bounds are scaled after fonts, so layout runs against the new font metrics.
   form.Scale(new SizeF(scale,scale)); form.PerformLayout(); Application.DoEvents();
  }

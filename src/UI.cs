@@ -111,11 +111,10 @@ namespace OfficeCallDesk {
 				try { CategoryService.Change(store, old, name.Text); Reload(name.Text.Trim()); } catch (Exception ex) { MessageBox.Show(this, ex.Message, "카테고리"); }
 			};
 			remove.Click += delegate {
-				// This local shadows the name field; it holds the selected item, not the text box.
-				string name = list.SelectedItem as string; if (name == null) return;
-				if (MessageBox.Show(this, "‘" + name + "’를 삭제하시겠습니까? 해당 문의는 ‘기타’로 이동합니다.", "카테고리 삭제", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+				string category = list.SelectedItem as string; if (category == null) return;
+				if (MessageBox.Show(this, "‘" + category + "’를 삭제하시겠습니까? 해당 문의는 ‘기타’로 이동합니다.", "카테고리 삭제", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
 				// Selects "기타" because the removed category's calls moved there.
-				try { CategoryService.Remove(store, name); Reload("기타"); } catch (Exception ex) { MessageBox.Show(this, ex.Message, "카테고리"); }
+				try { CategoryService.Remove(store, category); Reload("기타"); } catch (Exception ex) { MessageBox.Show(this, ex.Message, "카테고리"); }
 			};
 			Reload(null);
 		}
